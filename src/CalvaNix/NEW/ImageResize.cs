@@ -27,6 +27,7 @@ namespace CalvaNix
             XmlReader xrdr = XmlReader.Create(FileName, new XmlReaderSettings());
 
             ds.ReadXml(xrdr);
+            xrdr.Close();
             for (int i = 0; i <= ds.Tables["image"].Rows.Count - 1; i++)
             {
                 if (ds.Tables["Image"].Rows[i]["Name"] != null && File.Exists(ds.Tables["Image"].Rows[i]["Name"].ToString()) & ds.Tables["Image"].Rows[i]["PreserveAspect"].ToString() == "true" )
@@ -38,13 +39,18 @@ namespace CalvaNix
                    original.Dispose();
                    try
                     {
+                        using (FileStream png = File.Create(ds.Tables["Image"].Rows[i]["Name"].ToString() + ".tmp"))
+                        {
+                            resized.Save(png, ImageFormat.Png);
+                        }
                         File.Delete(ds.Tables["Image"].Rows[i]["Name"].ToString());
-                        resized.Save(ds.Tables["Image"].Rows[i]["Name"].ToString(), ImageFormat.Png);
+                        File.Move(ds.Tables["Image"].Rows[i]["Name"].ToString() + ".tmp", ds.Tables["Image"].Rows[i]["Name"].ToString());
                     }
                     catch (IOException)
                     {
                         
                     }
+                    resized.Dispose();
 
                 }
                 
@@ -56,9 +62,10 @@ namespace CalvaNix
         public static Bitmap ResizeImage(Image SourceImage, int TargetWidth, int TargetHeight)
         {
 
-            Bitmap bmSource = new Bitmap(SourceImage);
-
-            return ResizeImage(bmSource, TargetWidth, TargetHeight);
+            using (Bitmap bmSource = new Bitmap(SourceImage))
+            {
+                return ResizeImage(bmSource, TargetWidth, TargetHeight);
+            }
 
         }
 
