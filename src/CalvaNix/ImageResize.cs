@@ -94,14 +94,14 @@ namespace CalvaNix
                 nDestY = Convert.ToInt32(Math.Floor((bmDest.Height - nDestHeight) / 2.0));
             }
 
-            using (Graphics I_cht_Gfx1 = Graphics.FromImage(bmDest))
+            using (Graphics gfx = Graphics.FromImage(bmDest))
             {
-                I_cht_Gfx1.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                I_cht_Gfx1.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                I_cht_Gfx1.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                I_cht_Gfx1.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                I_cht_Gfx1.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
-                I_cht_Gfx1.DrawImage(bmSource, nDestX, nDestY, nDestWidth, nDestHeight);
+                gfx.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                gfx.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                gfx.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                gfx.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                gfx.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
+                gfx.DrawImage(bmSource, nDestX, nDestY, nDestWidth, nDestHeight);
             }
 
             return bmDest;
